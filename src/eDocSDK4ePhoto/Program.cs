@@ -439,6 +439,7 @@ namespace eDocSDK4ePhoto
                         do
                         {
                             r = s.Read(buffer, 0, buffer.Length);
+                            if (r == 0) break;
                             stream.Write(buffer, 0, r);
                             stream.Flush();
 

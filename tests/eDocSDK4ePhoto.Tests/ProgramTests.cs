@@ -76,7 +76,8 @@ namespace eDocSDK4ePhoto.Tests
             string local = Path.Combine(storage, "photo.jpg");
             File.WriteAllBytes(local, Enumerable.Range(0, 10000).Select(i => (byte)i).ToArray());
 
-            Assert.Equal("upload success", Run("Upload", address, "u", "p", local, "/ePhoto/a b.jpg", "sea,sun  beach,").Last());
+            Assert.Equal(new[] { "40.96%", "81.92%", "100.00%", "upload success" },
+                Run("Upload", address, "u", "p", local, "/ePhoto/a b.jpg", "sea,sun  beach,"));
 
             string stored = Path.Combine(storage, "u", "ePhoto", "a b.jpg");
             Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(stored));
