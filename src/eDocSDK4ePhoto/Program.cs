@@ -77,23 +77,23 @@ namespace eDocSDK4ePhoto
             }
 
 
-            string metho = args[0];
+            string command = args[0];
             string ip = args[1]; // ip:port
             string id = args[2];
             string ps = args[3];
 
 
-            switch (metho)
+            switch (command)
             {
 
                 case "CheckLogin":
                 
-                    string qj1 = checkap(ip, id, ps);
-                    if (qj1 == "1") Console.WriteLine("pass");
+                    string loginResult = checkap(ip, id, ps);
+                    if (loginResult == "1") Console.WriteLine("pass");
 
 
-                    if (qj1 == "") Console.WriteLine("fail");
-                    if (qj1 == "other") Console.WriteLine("bad");
+                    if (loginResult == "") Console.WriteLine("fail");
+                    if (loginResult == "other") Console.WriteLine("bad");
                     break;
 
 
@@ -113,24 +113,24 @@ namespace eDocSDK4ePhoto
 
 
                         MkCol(ip, id, ps, "/ePhoto/");
-                        string u = Put(ip, id, ps, remotePath, localFilePath);
+                        string putResult = Put(ip, id, ps, remotePath, localFilePath);
 
-                        Console.WriteLine(u);
+                        Console.WriteLine(putResult);
 
 
-                        if (u == "upload success")
+                        if (putResult == "upload success")
                         {
                             List<MetadataItem> setTags = new List<MetadataItem>();
 
 
-                            string k = fileMeta.Replace(",", " ");
-                            if (k.Replace(" ", "") != "") { 
-                                var dd = k.Split(' ').ToList();
+                            string keywords = fileMeta.Replace(",", " ");
+                            if (keywords.Replace(" ", "") != "") { 
+                                var words = keywords.Split(' ').ToList();
 
-                                foreach (string cd in dd)
+                                foreach (string word in words)
                                 {
-                                    if (cd.Replace(" ", "") != "")
-                                        setTags.Add(new MetadataItem("keyword", cd, "custom"));
+                                    if (word.Replace(" ", "") != "")
+                                        setTags.Add(new MetadataItem("keyword", word, "custom"));
                                 }
                             }
                             Update(ip, id, ps, remotePath, setTags, null);
@@ -533,14 +533,14 @@ namespace eDocSDK4ePhoto
                 }
 
 
-                string ss = Encoding.Default.GetString(response);
+                string answer = Encoding.Default.GetString(response);
             
 
-                ss = ss.Replace("\r", "").Replace("\n", "");
+                answer = answer.Replace("\r", "").Replace("\n", "");
 
 
 
-                return ss;
+                return answer;
 
             }
             catch (Exception) {
