@@ -165,22 +165,20 @@ namespace eDocSDK4ePhoto
                 remotePath = "http://" + ip + "/collab/my/" + id + HttpUtility.UrlEncode(remotePath).Replace("%2f", "/").Replace("+", "%20");
 
                 Uri w_uri = new Uri(remotePath);
-                WebRequest w_webRequest = WebRequest.Create(w_uri);
+                WebRequest httpWebRequest = WebRequest.Create(w_uri);
 
-                w_webRequest.Credentials = new NetworkCredential(id, ps);
-                w_webRequest.Proxy = (System.Net.IWebProxy)null;
+                httpWebRequest.Credentials = new NetworkCredential(id, ps);
+                httpWebRequest.Proxy = null;
 
 
-                w_webRequest.PreAuthenticate = true;
+                httpWebRequest.PreAuthenticate = true;
 
-                w_webRequest.Timeout = 5000;
-                WebRequest httpWebRequest = (HttpWebRequest)w_webRequest;
-
+                httpWebRequest.Timeout = 5000;
+    
                 httpWebRequest.Method = WebRequestMethods.Http.MkCol;
 
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
-                    HttpStatusCode statusCode = httpWebResponse.StatusCode;
                 }
                 httpWebRequest.Abort();
              
@@ -256,7 +254,7 @@ namespace eDocSDK4ePhoto
 
            
 
-            XmlDocument x = PropPatch(ip, id, ps, path, upsert);
+            PropPatch(ip, id, ps, path, upsert);
 
                 return true;
         }
@@ -284,16 +282,15 @@ namespace eDocSDK4ePhoto
             remotePath = "http://" + ip + "/collab/my/" + id + HttpUtility.UrlEncode(remotePath).Replace("%2f", "/").Replace("+", "%20");
 
             Uri w_uri = new Uri(remotePath);
-            WebRequest w_webRequest = WebRequest.Create(w_uri);
+            WebRequest httpWebRequest = WebRequest.Create(w_uri);
 
-            w_webRequest.Credentials = new NetworkCredential(id, ps);
-            w_webRequest.Proxy = (System.Net.IWebProxy)null;
+            httpWebRequest.Credentials = new NetworkCredential(id, ps);
+            httpWebRequest.Proxy = null;
 
 
-            w_webRequest.PreAuthenticate = true;
+            httpWebRequest.PreAuthenticate = true;
 
-            w_webRequest.Timeout = 5000;
-            WebRequest httpWebRequest = (HttpWebRequest)w_webRequest;
+            httpWebRequest.Timeout = 5000;
 
             httpWebRequest.Method = "PROPPATCH";
             httpWebRequest.ContentType = "text/xml; charset=\"utf-8\"";
@@ -400,25 +397,23 @@ namespace eDocSDK4ePhoto
 
                        remotePath = "http://" + ip + "/collab/my/" + id + HttpUtility.UrlEncode(remotePath).Replace("%2f", "/").Replace("+", "%20");
                 Uri w_uri = new Uri(remotePath);
-                WebRequest w_webRequest = WebRequest.Create(w_uri);
+                WebRequest httpWebRequest = WebRequest.Create(w_uri);
 
-                w_webRequest.Credentials = new NetworkCredential(id, ps);
-            w_webRequest.Proxy = (System.Net.IWebProxy)null;
-
-
-            w_webRequest.PreAuthenticate = true;
-
-            w_webRequest.Timeout = 5000;
+                httpWebRequest.Credentials = new NetworkCredential(id, ps);
+            httpWebRequest.Proxy = null;
 
 
-            WebRequest httpWebRequest = (HttpWebRequest)w_webRequest;
+            httpWebRequest.PreAuthenticate = true;
+
+            httpWebRequest.Timeout = 5000;
+
+
 
             httpWebRequest.Method = "PUT";
-            httpWebRequest.ContentLength = (new FileInfo(localFilePath)).Length;
-            httpWebRequest.Timeout = -1; // no timeout
+            httpWebRequest.ContentLength = fileSize;
+            httpWebRequest.Timeout = System.Threading.Timeout.Infinite;
 
 
-            string g = Path.GetFileName(localFilePath);
 
 
 
@@ -460,7 +455,6 @@ namespace eDocSDK4ePhoto
                 // Fetch the Response and Header information.
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
-                    HttpStatusCode statusCode = httpWebResponse.StatusCode;
 
                     // Read the content.
 
@@ -521,7 +515,7 @@ namespace eDocSDK4ePhoto
                 using (var client = new ExtendedWebClient(url))
                 {
                  
-                    client.Proxy = (System.Net.IWebProxy)null;
+                    client.Proxy = null;
                     response = client.UploadValues(url, new NameValueCollection()
                               {
 
