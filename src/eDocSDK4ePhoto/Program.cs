@@ -174,7 +174,7 @@ namespace eDocSDK4ePhoto
                 httpWebRequest.PreAuthenticate = true;
 
                 httpWebRequest.Timeout = 5000;
-    
+
                 httpWebRequest.Method = WebRequestMethods.Http.MkCol;
 
                 using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
